@@ -1,0 +1,50 @@
+namespace SoldaLix.Tools.WebsiteCloner.Core.Strategies;
+
+internal static class SiteStrategyProbeHelpers
+{
+    /// <summary>
+    /// Null or empty values never match, so a missing header (HeaderValue returns empty) is treated
+    /// as absent without a null check.
+    /// </summary>
+    public static bool Contains(string value, string token)
+    {
+        return !string.IsNullOrEmpty(value) &&
+               value.Contains(token, StringComparison.OrdinalIgnoreCase);
+    }
+
+    public static bool HasHeader(SiteProbe probe, string name)
+    {
+        return HasHeader(probe.Headers, name);
+    }
+
+    public static string HeaderValue(SiteProbe probe, string name)
+    {
+        return HeaderValue(probe.Headers, name);
+    }
+
+    /// <summary>
+    /// Header names are compared case-insensitively by scanning every entry, regardless of the
+    /// comparer the dictionary itself was built with.
+    /// </summary>
+    public static bool HasHeader(IReadOnlyDictionary<string, string> headers, string name)
+    {
+        return headers.Any(header => string.Equals(header.Key, name, StringComparison.OrdinalIgnoreCase));
+    }
+
+    /// <summary>
+    /// Returns the first entry whose name matches ignoring case, and an empty string when none
+    /// does, never null.
+    /// </summary>
+    public static string HeaderValue(IReadOnlyDictionary<string, string> headers, string name)
+    {
+        foreach (var header in headers)
+        {
+            if (string.Equals(header.Key, name, StringComparison.OrdinalIgnoreCase))
+            {
+                return header.Value;
+            }
+        }
+
+        return string.Empty;
+    }
+}
