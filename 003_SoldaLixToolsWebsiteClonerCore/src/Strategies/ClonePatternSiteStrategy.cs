@@ -10,6 +10,7 @@ public abstract class ClonePatternSiteStrategy : ISiteStrategyWithSettings, IClo
 {
     public string Id => Descriptor.Id;
     public string Label => Descriptor.Label;
+    public string Name => Label;
     public int Priority => Descriptor.Priority;
     public abstract ClonePatternDescriptor Descriptor { get; }
     public abstract CloneAppKind AppKind { get; }

@@ -1,8 +1,12 @@
 namespace SoldaLix.Tools.WebsiteCloner.Core.Strategies;
 
-internal static class SiteStrategyProbeHelpers
+/// <summary>
+/// Helpers shared by strategy implementations.
+/// </summary>
+public static class SiteStrategyProbeHelpers
 {
     /// <summary>
+    /// Case-insensitive substring test over raw HTML, so markers also match inside scripts or text.
     /// Null or empty values never match, so a missing header (HeaderValue returns empty) is treated
     /// as absent without a null check.
     /// </summary>
@@ -24,11 +28,17 @@ internal static class SiteStrategyProbeHelpers
 
     /// <summary>
     /// Header names are compared case-insensitively by scanning every entry, regardless of the
-    /// comparer the dictionary itself was built with.
+    /// comparer the dictionary itself was built with. Headers with a blank key or blank value do
+    /// not count as present.
     /// </summary>
     public static bool HasHeader(IReadOnlyDictionary<string, string> headers, string name)
     {
-        return headers.Any(header => string.Equals(header.Key, name, StringComparison.OrdinalIgnoreCase));
+        return headers.Any(header =>
+        {
+            return !string.IsNullOrWhiteSpace(header.Key)
+                   && header.Key.Equals(name, StringComparison.OrdinalIgnoreCase)
+                   && !string.IsNullOrWhiteSpace(header.Value);
+        });
     }
 
     /// <summary>
@@ -46,5 +56,18 @@ internal static class SiteStrategyProbeHelpers
         }
 
         return string.Empty;
+    }
+
+    public static bool HeaderValueContains(
+        IReadOnlyDictionary<string, string> headers,
+        string name,
+        string value)
+    {
+        // Unlike HasHeader, blank keys or values are not skipped.
+        return headers.Any(header =>
+        {
+            return header.Key.Equals(name, StringComparison.OrdinalIgnoreCase)
+                   && header.Value.Contains(value, StringComparison.OrdinalIgnoreCase);
+        });
     }
 }
