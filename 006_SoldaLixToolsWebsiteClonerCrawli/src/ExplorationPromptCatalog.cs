@@ -21,6 +21,7 @@ public enum ExplorationElementKind
 public enum ExplorationMutationDecision
 {
     NotMutation,
+    SimulationOnly = NotMutation,
     Allowed,
     RequiresRiskGate,
     Blocked
@@ -29,6 +30,7 @@ public enum ExplorationMutationDecision
 public enum ExplorationMutationRisk
 {
     None,
+    SafeNavigation = None,
     Possible,
     Likely
 }

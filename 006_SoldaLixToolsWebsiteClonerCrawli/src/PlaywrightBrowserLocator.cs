@@ -89,7 +89,7 @@ internal static class PlaywrightBrowserLocator
     internal static bool HasInstalledChromium(DirectoryInfo browserDirectory)
     {
         return browserDirectory.Exists &&
-               HasExecutable(browserDirectory, ChromiumHeadlessShellFolderPattern, "chrome-headless-shell.exe", "headless_shell.exe", "chrome.exe");
+               HasExecutable(browserDirectory, ChromiumHeadlessShellFolderPattern, "chrome-headless-shell.exe", "headless_shell.exe", "chrome.exe", "chrome-headless-shell", "headless_shell");
     }
 
     private static DirectoryInfo StagePackagedBrowsers(DirectoryInfo bundledBrowsers, string localApplicationData)
@@ -329,7 +329,7 @@ internal static class PlaywrightBrowserLocator
 
         foreach (var versionDirectory in browserDirectory.EnumerateDirectories(ChromiumHeadlessShellFolderPattern))
         {
-            foreach (var executableName in new[] { "chrome-headless-shell.exe", "headless_shell.exe", "chrome.exe" })
+            foreach (var executableName in new[] { "chrome-headless-shell.exe", "headless_shell.exe", "chrome.exe", "chrome-headless-shell", "headless_shell" })
             {
                 var executable = versionDirectory.EnumerateFiles(
                         executableName,

@@ -1250,11 +1250,11 @@ async () => {
                 {
                     ContentType = NormalizeContentType(contentType)
                 };
-                capturedResponse.Body = await TryCaptureResponseBodyAsync(response).ConfigureAwait(false);
+                capturedResponse = capturedResponse with { Body = await TryCaptureResponseBodyAsync(response).ConfigureAwait(false) };
                 // Only reached when the body capture did not throw. A PlaywrightException thrown
                 // earlier keeps whatever partial response exists, with FromCache left at its
                 // default value.
-                capturedResponse.FromCache = false;
+                capturedResponse = capturedResponse with { FromCache = false };
             }
             catch (PlaywrightException)
             {

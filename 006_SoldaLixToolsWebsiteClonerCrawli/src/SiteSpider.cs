@@ -8,17 +8,12 @@ using System.Text;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
-using CrawlLimitPolicy = Core.Assets.CrawlLimitPolicy;
-using CrawlQueue = Core.Assets.CrawlQueue;
-using CrawlPathScope = Core.Assets.CrawlPathScope;
-using CrawlQueueEntry = Core.Assets.CrawlQueueEntry;
 using LinkedResourcePolicy = Core.Assets.LinkedResourcePolicy;
 using CrawlerOptions = Core.Models.CrawlerOptions;
 using CrawlEntry = Core.Models.CrawlEntry;
 using CrawlManifest = Core.Models.CrawlManifest;
 using RenderedPage = Core.Models.RenderedPage;
 using SpiderRequest = Core.Models.SpiderRequest;
-using SpiderUri = Core.Models.SpiderUri;
 using CloneProgress = Core.Stages.CloneProgress;
 using CloneStage = Core.Stages.CloneStage;
 using ISiteSpider = Core.Stages.ISiteSpider;
@@ -107,7 +102,7 @@ public sealed class SiteSpider : ISiteSpider
 						renderedPages.Count == 0,
 						isCheckpointPage
 							? SpiderCrawlPurpose.Checkpoint
-							: SpiderCrawlPurpose.Navigation),
+							: SpiderCrawlPurpose.Page),
 					cancellationToken).ConfigureAwait(false);
 				var crawlPage = crawled;
 				Log($"spider page done: {crawlPage.StatusCode} {crawlPage.Url.AbsoluteUri} " +
@@ -231,7 +226,8 @@ public sealed class SiteSpider : ISiteSpider
 				renderedPages,
 				AlternateBaseUrls(request.StartUrl),
 				capturedHar,
-				manifestFile);
+				manifestFile,
+				[new CrawlEntry(request.StartUrl, updatedAt, renderedPages.Select(page => page.Url).ToArray())]);
 
 			// Capture artifacts are written before the crawl manifest. This pass includes the
 			// authorization page, which is not a rendered page.
@@ -293,7 +289,7 @@ public sealed class SiteSpider : ISiteSpider
 				request.Project.HarRoot,
 				null,
 				CaptureBodyRoot(request.Project.CloneOutRoot),
-				BodyArtifactRootName: "http-bodies",
+				CaptureBodyRelativeRoot: "http-bodies",
 				Referrer: null),
 			cancellationToken).ConfigureAwait(false);
 		if (authorized.StatusCode is < 200 or > 299)
@@ -431,7 +427,7 @@ public sealed class SiteSpider : ISiteSpider
 			request.Project.HarRoot,
 			CreateScreenshotRequest(request, url),
 			CaptureBodyRoot(request.Project.CloneOutRoot),
-			BodyArtifactRootName: "http-bodies",
+			CaptureBodyRelativeRoot: "http-bodies",
 			Referrer: referrer);
 	}
 
@@ -499,7 +495,7 @@ public sealed class SiteSpider : ISiteSpider
 			Core.Models.ReplayMatchKind.Exact,
 			exchange.Request.Method.ToUpperInvariant(),
 			exchange.Request.Url.ToString(),
-			BodyArtifactId: exchange.Id)).ToArray();
+			ExchangeId: exchange.Id)).ToArray();
 	}
 
 	/// <summary>
