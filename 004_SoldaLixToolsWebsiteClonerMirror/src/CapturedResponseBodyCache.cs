@@ -106,7 +106,7 @@ internal sealed class CapturedResponseBodyCache
             body,
             contentType,
             exchange.Response.StatusCode,
-            CacheHit: true);
+            FromHarCache: true);
     }
 
     /// <summary>Returns stable static responses that can seed the downstream asset drain.</summary>
