@@ -35,7 +35,7 @@ public sealed class PageCloneApplication(
             throw new WebsiteCloneException($"The page {request.StartUrl.AbsoluteUri} could not be crawled.");
         }
 
-        output?.WriteLine($"Crawled {request.StartUrl.AbsoluteUri} ({(clock ?? new SystemWebsiteCloneClock()).Now:t})");
+        output?.WriteLine($"Crawled {request.StartUrl.AbsoluteUri} at {(clock ?? new SystemWebsiteCloneClock()).Now:t}");
         var mirror = await services.Downloader.DownloadAsync(
             new DownloadRequest(project, crawl.ManifestFile, _defaults.Download),
             cancellationToken).ConfigureAwait(false);

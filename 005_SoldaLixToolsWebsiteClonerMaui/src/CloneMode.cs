@@ -9,5 +9,7 @@ public enum CloneMode
     /// The explicit values keep each mode stable if it is stored as a number.
     /// </summary>
     Page = 0,
+    SinglePage = Page,
     Website = 1,
+    HugoStaticWebsite = Website,
 }

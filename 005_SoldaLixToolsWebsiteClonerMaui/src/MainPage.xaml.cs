@@ -158,24 +158,9 @@ public partial class MainPage : ContentPage
 
             StatusLabel.Text = "Website Cloner " + result.AvailableVersion.ToString(3) + " is available.";
 
-            bool installRequested = await DisplayAlertAsync(
-                "Update available",
-                $"Website Cloner {result.AvailableVersion.ToString(3)} is available. You currently have version {result.InstalledVersion.ToString(3)}.\n\nInstall the update now?",
-                "Install now",
-                "Not now")
-                .ConfigureAwait(true);
-
-            if (installRequested)
+            if (await UpdateChecks.OfferInstallAsync(this, result).ConfigureAwait(true))
             {
-                string? installerPath = result.InstallerManifestPath;
-
-                // An available update without an installer path leaves only the status message and
-                // opens no installer.
-                if (installerPath is not null)
-                {
-                    StatusLabel.Text = "Opening the update installer…";
-                    ManualUpdateService.LaunchInstaller(installerPath);
-                }
+                StatusLabel.Text = "Opening the update installer…";
             }
         }
         catch (OperationCanceledException) when (lifetimeCancellation.IsCancellationRequested)
