@@ -34,6 +34,10 @@ public partial class App : Microsoft.Maui.Controls.Application
     protected override Microsoft.Maui.Controls.Window CreateWindow(Microsoft.Maui.IActivationState activationState)
     {
         MainPage mainPage = new MainPage();
+#if !WINDOWS
+        // Without the Windows title-bar handler, the same menus come as the page's menu bar.
+        AppMenu.AttachTo(mainPage);
+#endif
         NavigationPage navigationPage = new NavigationPage(mainPage);
         // Hides the navigation bar on the root page so the custom title bar is the only chrome
         // above the content.
