@@ -485,7 +485,7 @@ public sealed class SiteSpider : ISiteSpider
 	/// <summary>
 	/// Only exchanges that have a response become routes. Numbering counts only those, so route
 	/// numbers can drift from exchange numbers: if ex-000001 has no response, ex-000002 becomes
-	/// route-000001. BodyArtifactId keeps the link between them.
+	/// route-000001. ExchangeId keeps the link between them.
 	/// </summary>
 	private static IReadOnlyList<Core.Models.ReplayRouteRule> BuildRouteEvidence(
 		IReadOnlyList<Core.Models.CapturedHttpExchange> exchanges)
