@@ -47,8 +47,8 @@ public sealed partial class SiteDownloader : ISiteDownloader
         }
 
         // Page paths are known before any rewrite, so links between mirrored pages resolve locally.
-        var pagePaths = crawl.Pages.ToDictionary(page => page, page => PagePath(page.Url, baseUrl));
-        var knownPages = pagePaths.Values.ToHashSet(StringComparer.Ordinal);
+        var pagePaths = crawl.Pages.Select(page => (Page: page, Path: PagePath(page.Url, baseUrl))).ToArray();
+        var knownPages = pagePaths.Select(page => page.Path).ToHashSet(StringComparer.Ordinal);
         var aliases = new Dictionary<string, string>(StringComparer.Ordinal);
         foreach (var (page, path) in pagePaths)
         {
@@ -139,7 +139,7 @@ public sealed partial class SiteDownloader : ISiteDownloader
 
             await WriteAsync(mirrorRoot, path, html, cancellationToken).ConfigureAwait(false);
             pages.Add(page with { RenderedPath = path });
-            _progress?.Report(new CloneProgress(CloneStage.RewriteHtml, pages.Count, pagePaths.Count, $"Rewrote {pages.Count} of {pagePaths.Count} pages"));
+            _progress?.Report(new CloneProgress(CloneStage.RewriteHtml, pages.Count, pagePaths.Length, $"Rewrote {pages.Count} of {pagePaths.Length} pages"));
         }
 
         var assets = new List<MirroredAsset>();
