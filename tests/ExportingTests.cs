@@ -30,6 +30,9 @@ public sealed class ExportingTests(TestSiteServer site)
         var home = File.ReadAllText(Path.Combine(destination.FullName, "static/site/index.html"));
         Assert.Contains("href=\"/site/about.html\"", home);
         Assert.Contains("href=\"/site/\"", File.ReadAllText(Path.Combine(destination.FullName, "static/site/about.html")));
+        // A root-relative link to a folder's index page takes the folder's route on every platform.
+        Assert.Equal("<a href=\"/docs/?p=1\">", HugoStaticHtmlRewriter.RewriteKnownPageLinks(
+            "<a href=\"/docs/index.html?p=1\">", new Uri("http://localhost:1313/"), ["docs/index.html"], "index.html"));
         Assert.Equal(3, manifest.Pages.Count);
         using var json = JsonDocument.Parse(File.ReadAllText(manifest.ManifestFile.FullName));
         Assert.Equal(8, json.RootElement.GetProperty("assets").GetArrayLength());

@@ -225,7 +225,7 @@ public static class HugoContentExtractor
 
         var alt = CollapseWhitespace(element.GetAttribute("alt") ?? string.Empty);
         // Alt text goes through bracket escaping so that a "]" cannot end the image label early.
-        AppendInlineText(builder, $"![{EscapeMarkdownText(alt)}]({ResolveAssetPath(src, assetMap)})");
+        AppendInlineText(builder, $"![{EscapeMarkdownText(alt)}]({EscapeMarkdownDestination(ResolveAssetPath(src, assetMap))})");
     }
 
     private static void AppendLink(IElement element, System.Text.StringBuilder builder, IReadOnlyDictionary<string, string> assetMap)
@@ -241,7 +241,7 @@ public static class HugoContentExtractor
         var normalized = ResolveAssetPath(href, assetMap);
         // A link with no text falls back to the bare resolved URL, so an empty "[]()" link is
         // never produced.
-        AppendInlineText(builder, string.IsNullOrWhiteSpace(text) ? normalized : $"[{EscapeMarkdownText(text)}]({normalized})");
+        AppendInlineText(builder, string.IsNullOrWhiteSpace(text) ? normalized : $"[{EscapeMarkdownText(text)}]({EscapeMarkdownDestination(normalized)})");
     }
 
     private static void AppendBlockQuote(IElement element, System.Text.StringBuilder builder, IReadOnlyDictionary<string, string> assetMap)
@@ -257,7 +257,9 @@ public static class HugoContentExtractor
         }
 
         EnsureBlankLine(builder);
-        foreach (var line in text.Split('\n'))
+        // NormalizeMarkdown ends its lines with the platform's newline, so the split uses the same
+        // one and no line keeps a carriage return.
+        foreach (var line in text.Split(Environment.NewLine))
         {
             builder.Append("> ").AppendLine(line);
         }
@@ -267,20 +269,25 @@ public static class HugoContentExtractor
 
     private static void AppendInlineText(System.Text.StringBuilder builder, string value)
     {
+        // A space goes between adjacent inline pieces only where the source has whitespace between
+        // them, unless one is already there or the previous character opens a bracket or quote. So
+        // a link followed by "," stays "[a](b),", and a piece after "(" still starts right after it.
+        if (value.Length > 0 && char.IsWhiteSpace(value[0]) && builder.Length > 0 && !char.IsWhiteSpace(builder[^1]) && !IsTrailingOpeningCharacter(builder[^1]))
+        {
+            builder.Append(' ');
+        }
+
         var text = CollapseWhitespace(value);
         if (string.IsNullOrWhiteSpace(text))
         {
             return;
         }
 
-        // A space is inserted between adjacent inline pieces unless one is already there or the
-        // previous character opens a bracket or quote. So "(" followed by "x" stays "(x".
-        if (builder.Length > 0 && !char.IsWhiteSpace(builder[^1]) && !IsTrailingOpeningCharacter(builder[^1]))
+        builder.Append(text);
+        if (char.IsWhiteSpace(value[^1]))
         {
             builder.Append(' ');
         }
-
-        builder.Append(text);
     }
 
     /// <summary>
@@ -399,6 +406,18 @@ public static class HugoContentExtractor
         return value
             .Replace("[", "\\[", StringComparison.Ordinal)
             .Replace("]", "\\]", StringComparison.Ordinal);
+    }
+
+    /// <summary>
+    /// Percent-encodes the characters that would end or break a Markdown link destination, so a
+    /// file name with spaces or parentheses still links to that file.
+    /// </summary>
+    private static string EscapeMarkdownDestination(string value)
+    {
+        return value
+            .Replace(" ", "%20", StringComparison.Ordinal)
+            .Replace("(", "%28", StringComparison.Ordinal)
+            .Replace(")", "%29", StringComparison.Ordinal);
     }
 
     /// <summary>

@@ -70,7 +70,9 @@ public static partial class HugoStaticHtmlRewriter
             return IsSameSiteHostOrAlias(target, siteBaseUrl);
         }
 
-        if (Uri.TryCreate(rawUrl, UriKind.Absolute, out Uri? absoluteTarget))
+        // A root-relative path such as "/docs/" parses as an absolute file URI on Linux and macOS,
+        // so only values that do not start with a slash are taken as absolute.
+        if (!rawUrl.StartsWith('/') && Uri.TryCreate(rawUrl, UriKind.Absolute, out Uri? absoluteTarget))
         {
             target = absoluteTarget;
             return (target.Scheme == Uri.UriSchemeHttp || target.Scheme == Uri.UriSchemeHttps) &&
