@@ -1,4 +1,5 @@
 using SoldaLix.Tools.WebsiteCloner.App;
+using SoldaLix.Tools.WebsiteCloner.Core.Models;
 using SoldaLix.Tools.WebsiteCloner.Core.Serialization;
 using SoldaLix.Tools.WebsiteCloner.Runtime;
 
@@ -88,6 +89,15 @@ public sealed class AppTests(TestSiteServer site)
             Assert.False(unchanged.CrawlChanged);
             var crawl = await ManifestJson.ReadCrawlManifestAsync(unchanged.CrawlManifestFile);
             Assert.Equal(3, crawl.Pages.Count);
+
+            // A page that another entry still lists stays when the recrawl of its own entry no
+            // longer finds it.
+            var about = new Uri(site.StartUrl, "about.html");
+            var merged = CrawlManifestCollectionMerger.Merge(
+                crawl with { Entries = [.. crawl.Entries, new CrawlEntry(about, DateTimeOffset.UtcNow, [about])] },
+                crawl with { Pages = [.. crawl.Pages.Where(page => page.Url != about)] },
+                site.StartUrl);
+            Assert.Contains(merged.Pages, page => page.Url == about);
         }
         finally
         {
@@ -107,7 +117,11 @@ public sealed class AppTests(TestSiteServer site)
 
         Assert.NotNull(match);
         Assert.Equal(stylesheet, match.Exchange.Request.Url);
-        Assert.Equal((Core.Models.ReplayMatchKind.PathAndQuery, "/site/css/site.css"), (match.Route.MatchKind, match.Route.Pattern));
+        Assert.Equal((ReplayMatchKind.PathAndQuery, "/site/css/site.css"), (match.Route.MatchKind, match.Route.Pattern));
         Assert.Null(new ReplayRouteMatcher(replay, traffic).Match(new ReplayRouteMatchRequest("POST", stylesheet)));
+        // A body-hash route's pattern is a path, which matches on every platform.
+        var bodyHashRoute = match.Route with { MatchKind = ReplayMatchKind.BodyHashUrl };
+        var byBody = new ReplayRouteMatcher(replay with { Routes = [bodyHashRoute] }, traffic).Match(new ReplayRouteMatchRequest("GET", stylesheet));
+        Assert.Equal(bodyHashRoute, byBody?.Route);
     }
 }

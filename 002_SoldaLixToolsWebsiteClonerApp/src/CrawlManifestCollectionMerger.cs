@@ -34,13 +34,18 @@ public static class CrawlManifestCollectionMerger
             };
         }
 
-        // Keys of pages recorded by earlier crawls of this same start URL; those pages are dropped
-        // even when the fresh crawl no longer finds them.
+        // Keys of pages recorded by earlier crawls of this same start URL and by no other entry;
+        // those pages are dropped even when the fresh crawl no longer finds them, while a page that
+        // another entry still lists is kept.
         HashSet<string> replacedEntryPageKeys = existing.Entries
             .Where(entry => SameUrlWithoutFragment(entry.StartUrl, entryUrl))
             .SelectMany(entry => entry.PageUrls)
             .Select(CanonicalUrlKey)
             .ToHashSet(StringComparer.Ordinal);
+        replacedEntryPageKeys.ExceptWith(existing.Entries
+            .Where(entry => !SameUrlWithoutFragment(entry.StartUrl, entryUrl))
+            .SelectMany(entry => entry.PageUrls)
+            .Select(CanonicalUrlKey));
         HashSet<string> currentPageKeys = current.Pages
             .Select(page => CanonicalUrlKey(page.Url))
             .ToHashSet(StringComparer.Ordinal);

@@ -40,7 +40,7 @@ public sealed partial class ReplayManifestPlanner : IReplayManifestPlanner
                 "Replay route generation was disabled by options."));
         }
 
-        AddManifestDiagnostics(crawlManifest, trafficManifest, routes, diagnostics);
+        AddManifestDiagnostics(crawlManifest, trafficManifest, routes, diagnostics, routesBuilt: request.Options.Replay != ReplayPolicy.Disabled);
 
         var replayManifestFile = GetReplayManifestFile(request.Project.ProjectRoot);
         var manifest = new ReplayManifest(
@@ -198,7 +198,8 @@ public sealed partial class ReplayManifestPlanner : IReplayManifestPlanner
         CrawlManifest crawlManifest,
         TrafficCaptureManifest trafficManifest,
         IReadOnlyList<ReplayRouteRule> routes,
-        List<CloneDiagnostic> diagnostics)
+        List<CloneDiagnostic> diagnostics,
+        bool routesBuilt)
     {
         // Origins compare by scheme, host and port only; differing paths on the same host do not
         // warn.
@@ -219,6 +220,13 @@ public sealed partial class ReplayManifestPlanner : IReplayManifestPlanner
                 CloneDiagnosticLevel.Warning,
                 "replay.capture.empty",
                 "Traffic capture manifest did not contain any exchanges."));
+        }
+
+        // With replay disabled no routes were built, so the route checks below would only misreport
+        // the capture.
+        if (!routesBuilt)
+        {
+            return;
         }
 
         // Fires only when exchanges existed but every one lacked a response; an empty capture is

@@ -479,8 +479,9 @@ public sealed class ReplayRouteMatcher
     private static bool MatchesPathOrUrl(string pattern, Uri requestUrl)
     {
         // An absolute pattern is compared as a canonical URL. Anything else is compared to path
-        // and query, case-sensitively.
-        if (Uri.TryCreate(pattern, UriKind.Absolute, out var patternUrl))
+        // and query, case-sensitively; a pattern starting with a slash is a path, though it parses
+        // as an absolute file URI on Linux and macOS.
+        if (!pattern.StartsWith('/') && Uri.TryCreate(pattern, UriKind.Absolute, out var patternUrl))
         {
             return string.Equals(
                 CanonicalAbsoluteUrl(requestUrl),
