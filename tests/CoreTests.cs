@@ -46,6 +46,19 @@ public sealed class CoreTests
         Assert.False(server.ReplayRecommended);
         Assert.Equal(["default"], fallback.Patterns.Select(pattern => pattern.Descriptor.Id));
         Assert.Equal(CloneAppKind.Unknown, fallback.AppKind);
+        // An image is no script, so a root element beside one is no single-page application.
+        var image = registry.Select(Probe("<html><div id=\"root\"></div><img src=\"/logo.png\"></html>"));
+        Assert.DoesNotContain(image.Patterns, pattern => pattern.Descriptor.Id == "single-page-application");
+    }
+
+    [Fact]
+    public void CloneEvidenceListsOnlyScriptSourcesAndStylesheetLinks()
+    {
+        var evidence = CloneEvidenceFactory.FromProbe(Probe(
+            "<link href=\"/a.css\" rel=\"stylesheet\"><link rel=\"icon\" href=\"/i.png\"><a href=\"/b\">b</a><img src=\"/c.png\"><script src=\"/d.js\"></script>"));
+
+        Assert.Equal(["https://example.com/a.css"], evidence.StylesheetUrls.Select(url => url.AbsoluteUri));
+        Assert.Equal(["https://example.com/d.js"], evidence.ScriptUrls.Select(url => url.AbsoluteUri));
     }
 
     [Fact]

@@ -22,7 +22,7 @@ public static class CloneEvidenceFactory
     {
         ArgumentNullException.ThrowIfNull(probe);
 
-        var scriptUrls = ExtractAttributeUris(probe.Html, "src", probe.FinalUrl).ToArray();
+        var scriptUrls = ExtractAttributeUris(probe.Html, "src", probe.FinalUrl, IsScriptTag).ToArray();
         var stylesheetUrls = ExtractStylesheetUris(probe.Html, probe.FinalUrl).ToArray();
         // API endpoints come from the page text and from script URLs whose path looks like an API,
         // de-duplicated by absolute URI with ordinal comparison.
@@ -49,17 +49,17 @@ public static class CloneEvidenceFactory
 
     private static IEnumerable<Uri> ExtractStylesheetUris(string html, Uri baseUri)
     {
-        // If the word "stylesheet" appears anywhere, every href on the page is returned, including
-        // ordinary links.
+        // A page that never says "stylesheet" has none; otherwise only the hrefs of link tags that
+        // name it are returned, not ordinary links or icons.
         if (!SiteStrategyProbeHelpers.Contains(html, "stylesheet"))
         {
             return [];
         }
 
-        return ExtractAttributeUris(html, "href", baseUri);
+        return ExtractAttributeUris(html, "href", baseUri, IsStylesheetTag);
     }
 
-    private static IEnumerable<Uri> ExtractAttributeUris(string html, string attributeName, Uri baseUri)
+    private static IEnumerable<Uri> ExtractAttributeUris(string html, string attributeName, Uri baseUri, Func<string, bool> isWantedTag)
     {
         if (string.IsNullOrWhiteSpace(html))
         {
@@ -101,7 +101,13 @@ public static class CloneEvidenceFactory
             }
 
             var rawValue = html[(valueStart + 1)..valueEnd];
-            if (TryCreateUri(baseUri, rawValue, out var uri) && uri is not null)
+            // Only a value inside a wanted tag counts: the tag runs from the last "<" before the
+            // attribute, with no ">" between them, to the next ">" after the value.
+            var tagStart = html.LastIndexOf('<', tokenStart);
+            var tagEnd = html.IndexOf('>', valueEnd);
+            var inWantedTag = tagStart >= 0 && html.LastIndexOf('>', tokenStart) < tagStart
+                && isWantedTag(html[tagStart..(tagEnd < 0 ? html.Length : tagEnd)]);
+            if (inWantedTag && TryCreateUri(baseUri, rawValue, out var uri) && uri is not null)
             {
                 yield return uri;
             }
@@ -210,6 +216,11 @@ public static class CloneEvidenceFactory
         return SiteStrategyProbeHelpers.Contains(uri.AbsolutePath, "/api/")
             || SiteStrategyProbeHelpers.Contains(uri.AbsolutePath, "/graphql");
     }
+
+    private static bool IsScriptTag(string tag) => tag.StartsWith("<script", StringComparison.OrdinalIgnoreCase);
+
+    private static bool IsStylesheetTag(string tag) =>
+        tag.StartsWith("<link", StringComparison.OrdinalIgnoreCase) && SiteStrategyProbeHelpers.Contains(tag, "stylesheet");
 
     private static bool IsLikelyUriBoundary(char value)
     {
