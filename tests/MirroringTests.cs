@@ -45,6 +45,57 @@ public sealed class MirroringTests(TestSiteServer site)
     }
 
     [Fact]
+    public async Task ReplayBootstrapResolvesARelativeFetchAgainstThePageBaseElement()
+    {
+        var script = new MirrorReplayBootstrapPolicy(new MirrorReplayBootstrapOptions { Enabled = true })
+            .CreateScript(new MirrorRewriteContext(new Uri("https://example.com/blog/post"), "blog/post/index.html", "text/html", IsPage: true));
+        // The page's own fetch records the address it is given in the title, and the bootstrap wraps it.
+        site.Override("/blog/post.html",
+            "<html><head><base href=\"/docs/\"><script>window.fetch = function (url) { document.title = url; return Promise.resolve(); };</script>"
+            + "<script>" + script + "</script></head><body><script>fetch(\"api/items\");</script></body></html>");
+        try
+        {
+            var url = new Uri(site.BaseUrl, "/blog/post.html");
+            var crawl = await CrawlingTests.CrawlAsync(SiteProject.FromUrl(url, CrawlingTests.NewWorkRoot()), url, CrawlMode.SinglePage);
+
+            var html = File.ReadAllText(Path.Combine(crawl.ManifestFile.DirectoryName!, crawl.Pages.Single().RenderedPath!));
+            Assert.Contains("url=https%3A%2F%2Fexample.com%2Fdocs%2Fapi%2Fitems", html);
+        }
+        finally
+        {
+            site.Override("/blog/post.html", null);
+        }
+    }
+
+    [Fact]
+    public async Task RewritersKeepTheCharactersOfASingleByteCharset()
+    {
+        var latin1 = System.Text.Encoding.Latin1;
+        var context = new MirrorRewriteContext(new Uri("https://example.com/"), "index.html", "text/html; charset=iso-8859-1", IsPage: true);
+
+        var page = await new MirrorReplayBootstrapRewriter(new MirrorReplayBootstrapOptions { Enabled = true })
+            .RewriteAsync(context, latin1.GetBytes("<html><head></head><body>café</body></html>"));
+        var style = await new MirrorContentRewriter().RewriteAsync(
+            context with { RelativePath = "a.css", ContentType = "text/css; charset=windows-1252", IsPage = false },
+            latin1.GetBytes("p::after { content: \"é\" }"));
+
+        Assert.Contains("soldalix-replay-bootstrap", latin1.GetString(page));
+        Assert.Contains("<body>café</body>", latin1.GetString(page));
+        Assert.Contains("\"é\"", System.Text.Encoding.UTF8.GetString(style));
+    }
+
+    [Fact]
+    public void QueueResolvesARelativeAssetAgainstTheBaseUrl()
+    {
+        var page = new RenderedPage(new Uri("https://example.com/"), 200, "index.html",
+            [new AssetReference(new Uri("img/a.png", UriKind.Relative)), new AssetReference(new Uri("about", UriKind.Relative))]);
+
+        var queue = AssetDownloadQueue.FromPages([page], baseUrl: new Uri("https://example.com/"));
+
+        Assert.Equal(["img/a.png"], queue.Items.Select(asset => asset.Url.OriginalString));
+    }
+
+    [Fact]
     public void PathMapperGivesPagesFoldersAndOtherHostsAndQueriesTheirOwnPaths()
     {
         var site = new Uri("https://example.com/");

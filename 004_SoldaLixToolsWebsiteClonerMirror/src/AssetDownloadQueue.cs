@@ -135,6 +135,13 @@ public sealed class AssetDownloadQueue
     {
         ArgumentNullException.ThrowIfNull(asset);
 
+        // A relative URL is resolved against the base URL first, since its file flag, path and host
+        // can only be read once it is absolute.
+        if (!asset.Url.IsAbsoluteUri && baseUrl is not null)
+        {
+            asset = asset with { Url = new Uri(baseUrl, asset.Url) };
+        }
+
         if (IsDocumentAsset(asset, baseUrl))
         {
             return false;

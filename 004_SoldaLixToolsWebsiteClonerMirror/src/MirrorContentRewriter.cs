@@ -1,3 +1,4 @@
+using System.Net.Http.Headers;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
@@ -94,8 +95,8 @@ public sealed partial class MirrorContentRewriter : IMirrorContentRewriter
     };
 
     /// <summary>
-    /// Content is decoded and re-encoded as UTF-8 without a BOM. Any other type is returned as the
-    /// same array.
+    /// Content is decoded in the charset its content type names, UTF-8 when it names none, and
+    /// re-encoded as UTF-8 without a BOM. Any other type is returned as the same array.
     /// </summary>
     public ValueTask<byte[]> RewriteAsync(MirrorRewriteContext context, byte[] content, CancellationToken cancellationToken = default)
     {
@@ -106,23 +107,44 @@ public sealed partial class MirrorContentRewriter : IMirrorContentRewriter
 
         if (IsHtml(context))
         {
-            string rewritten = RewriteHtml(Utf8.GetString(content), context);
+            string rewritten = RewriteHtml(ContentEncoding(context.ContentType).GetString(content), context);
             return ValueTask.FromResult(Utf8.GetBytes(rewritten));
         }
 
         if (IsCss(context))
         {
-            string rewritten = RewriteCss(Utf8.GetString(content), context);
+            string rewritten = RewriteCss(ContentEncoding(context.ContentType).GetString(content), context);
             return ValueTask.FromResult(Utf8.GetBytes(rewritten));
         }
 
         if (IsJavaScript(context))
         {
-            string rewritten = RewriteJavaScript(Utf8.GetString(content), context);
+            string rewritten = RewriteJavaScript(ContentEncoding(context.ContentType).GetString(content), context);
             return ValueTask.FromResult(Utf8.GetBytes(rewritten));
         }
 
         return ValueTask.FromResult(content);
+    }
+
+    /// <summary>
+    /// The charset that a content type names, so text served in a single-byte charset keeps its
+    /// characters; UTF-8 when it names none or one that is not known here.
+    /// </summary>
+    internal static Encoding ContentEncoding(string? contentType)
+    {
+        if (MediaTypeHeaderValue.TryParse(contentType, out var mediaType) && !string.IsNullOrWhiteSpace(mediaType.CharSet))
+        {
+            var charset = mediaType.CharSet.Trim('"');
+            try
+            {
+                return CodePagesEncodingProvider.Instance.GetEncoding(charset) ?? Encoding.GetEncoding(charset);
+            }
+            catch (ArgumentException)
+            {
+            }
+        }
+
+        return Utf8;
     }
 
     /// <summary>
@@ -1812,6 +1834,6 @@ public sealed partial class MirrorContentRewriter : IMirrorContentRewriter
     /// keys, where the value is absolute, protocol-relative or root-relative. The value stops at a
     /// backslash, so escaped JSON inside a string still closes on its escaped quote.
     /// </summary>
-    [GeneratedRegex(@"(?<prefix>(?:\\?[""']href\\?[""']|href)\s*:\s*\\?[""'])(?<url>(?:https?:\/\/|\/\/|\/)[^\\?""'`\s<>]*)(?<suffix>\\?[""'])", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant)]
+    [GeneratedRegex(@"(?<prefix>(?:\\?[""']href\\?[""']|href)\s*:\s*\\?[""'])(?<url>(?:https?:\/\/|\/\/|\/)[^\\""'`\s<>]*)(?<suffix>\\?[""'])", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant)]
     private static partial Regex JavaScriptHrefPropertyRegex();
 }

@@ -124,7 +124,10 @@ public sealed class MirrorReplayBootstrapPolicy
     let target;
     try {
       const hasScheme = /^[a-zA-Z][a-zA-Z\d+.-]*:/.test(raw);
-      target = new URL(raw, hasScheme ? window.location.href : config.sourceUrl);
+      // A relative request resolves as the page would resolve it live: against its base element,
+      // itself taken from the original page address.
+      const baseHref = document.querySelector("base[href]")?.getAttribute("href") || "";
+      target = new URL(raw, hasScheme ? window.location.href : new URL(baseHref, config.sourceUrl));
     } catch {
       return input;
     }

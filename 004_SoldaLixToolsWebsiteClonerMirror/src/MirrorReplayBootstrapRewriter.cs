@@ -7,13 +7,6 @@ namespace SoldaLix.Tools.WebsiteCloner.Mirroring;
 /// </summary>
 public sealed class MirrorReplayBootstrapRewriter : IMirrorContentRewriter
 {
-    /// <summary>
-    /// Without a byte order mark, rewritten pages start with their markup and never gain a leading
-    /// BOM; this same instance also decodes input, so bytes that are not valid UTF-8 become
-    /// replacement characters.
-    /// </summary>
-    private static readonly Encoding Utf8 = new UTF8Encoding(encoderShouldEmitUTF8Identifier: false);
-
     private readonly MirrorReplayBootstrapPolicy _policy;
 
     /// <summary>
@@ -50,7 +43,10 @@ public sealed class MirrorReplayBootstrapRewriter : IMirrorContentRewriter
             return ValueTask.FromResult(content);
         }
 
-        var text = Utf8.GetString(content);
+        // The page is read and written back in the charset its content type names, UTF-8 without a
+        // BOM when it names none, so a page in a single-byte charset keeps its characters.
+        var encoding = MirrorContentRewriter.ContentEncoding(context.ContentType);
+        var text = encoding.GetString(content);
         // When injection is declined the original bytes are returned, so a disabled policy never
         // re-encodes the page.
         if (!_policy.ShouldInject(context, text))
@@ -58,6 +54,6 @@ public sealed class MirrorReplayBootstrapRewriter : IMirrorContentRewriter
             return ValueTask.FromResult(content);
         }
 
-        return ValueTask.FromResult(Utf8.GetBytes(_policy.Inject(context, text)));
+        return ValueTask.FromResult(encoding.GetBytes(_policy.Inject(context, text)));
     }
 }
