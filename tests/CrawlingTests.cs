@@ -1,4 +1,7 @@
 using System.Collections.Concurrent;
+using System.Net;
+using System.Net.Sockets;
+using SoldaLix.Tools.WebsiteCloner.BrowserCookies;
 using SoldaLix.Tools.WebsiteCloner.Core.Models;
 using SoldaLix.Tools.WebsiteCloner.Core.Projects;
 using SoldaLix.Tools.WebsiteCloner.Core.Serialization;
@@ -58,6 +61,62 @@ public sealed class CrawlingTests(TestSiteServer site)
         var manifest = await CrawlAsync(project, site.StartUrl, CrawlMode.SinglePage);
 
         Assert.Equal([site.StartUrl], manifest.Pages.Select(page => page.Url));
+    }
+
+    [Fact]
+    public async Task SitemapDiscoveryKeepsItsUrlsWhenOneSitemapNeverAnswers()
+    {
+        var silent = new TcpListener(IPAddress.Loopback, 0);
+        silent.Start();
+        var port = ((IPEndPoint)silent.LocalEndpoint).Port;
+        site.Override("/sitemap.xml", $"<sitemapindex><sitemap><loc>http://127.0.0.1:{port}/sitemap.xml</loc></sitemap><sitemap><loc>/pages.xml</loc></sitemap></sitemapindex>");
+        site.Override("/pages.xml", "<urlset><url><loc>/site/about.html</loc></url></urlset>");
+        try
+        {
+            var found = await new HttpSitemapUrlDiscoverer().DiscoverAsync(site.StartUrl, new CrawlerOptions { NavigationTimeout = TimeSpan.FromMilliseconds(500) });
+
+            Assert.Equal([new Uri(site.StartUrl, "about.html")], found);
+        }
+        finally
+        {
+            site.Override("/sitemap.xml", null);
+            site.Override("/pages.xml", null);
+            silent.Stop();
+        }
+    }
+
+    private sealed class CountingCookieProvider : IBrowserCookieProvider
+    {
+        public int Calls;
+
+        public Task<IReadOnlyList<BrowserCookie>> GetCookiesAsync(Uri url, CancellationToken cancellationToken = default)
+        {
+            Interlocked.Increment(ref Calls);
+            return Task.FromResult<IReadOnlyList<BrowserCookie>>([]);
+        }
+    }
+
+    [Fact]
+    public async Task CrawlerAsksCookiesForEachFreshSessionAndFailsEveryWaiterOnceDisposed()
+    {
+        var cookies = new CountingCookieProvider();
+        var crawler = new PlaywrightPageCrawler(cookies);
+        PageCrawlRequest Request() => new(site.StartUrl, false, new CrawlerOptions { ReuseBrowserSession = false }, null, site.StartUrl, SpiderCrawlPurpose.Page);
+
+        await crawler.CrawlAsync(Request());
+        await crawler.CrawlAsync(Request());
+        Assert.Equal(2, cookies.Calls);
+
+        // The dispose queues behind a running crawl, and two more crawls queue behind it.
+        var running = crawler.CrawlAsync(Request());
+        var disposing = crawler.DisposeAsync().AsTask();
+        Task[] waiting = [crawler.CrawlAsync(Request()), crawler.CrawlAsync(Request())];
+        await running;
+        await disposing;
+        foreach (var waiter in waiting)
+        {
+            await Assert.ThrowsAsync<ObjectDisposedException>(() => waiter.WaitAsync(TimeSpan.FromSeconds(30)));
+        }
     }
 
     [Fact]

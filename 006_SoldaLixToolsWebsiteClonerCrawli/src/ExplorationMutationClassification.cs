@@ -14,8 +14,8 @@ public sealed record ExplorationMutationClassification(
     public bool IsMutation => Risk != ExplorationMutationRisk.SafeNavigation;
 
     /// <summary>
-    /// SimulationOnly also counts as executable, so callers must still check Decision before acting
-    /// for real.
+    /// SimulationOnly is NotMutation under another name, so a candidate that mutates nothing can
+    /// execute, as can an allowed mutation.
     /// </summary>
     public bool CanExecute => Decision is ExplorationMutationDecision.Allowed or ExplorationMutationDecision.SimulationOnly;
 }

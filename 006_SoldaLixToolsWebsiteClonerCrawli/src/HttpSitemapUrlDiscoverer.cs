@@ -62,7 +62,9 @@ public sealed class HttpSitemapUrlDiscoverer : ISitemapUrlDiscoverer
 
                 xml = await response.Content.ReadAsStringAsync(cancellationToken).ConfigureAwait(false);
             }
-            catch (Exception exception) when (exception is not OperationCanceledException)
+            // The client's timeout surfaces as a cancellation that the caller did not ask for; that
+            // sitemap is skipped like any other failed fetch.
+            catch (Exception exception) when (exception is not OperationCanceledException || !cancellationToken.IsCancellationRequested)
             {
                 continue;
             }

@@ -174,10 +174,9 @@ public sealed class PlaywrightPageCrawler : ISpiderPageCrawler, ISiteCrawlSessio
         }
         finally
         {
+            // The gate stays usable: callers still waiting on it wake one after another, each finds
+            // the crawler disposed and releases the gate to the next.
             _sessionGate.Release();
-            // The gate is disposed here, so any CrawlAsync or CompleteSiteCrawlAsync call made
-            // after this point fails when it tries to use the semaphore.
-            _sessionGate.Dispose();
         }
     }
 
@@ -217,14 +216,35 @@ public sealed class PlaywrightPageCrawler : ISpiderPageCrawler, ISiteCrawlSessio
 
         PlaywrightBrowserLocator.EnsureBundledBrowsers();
         var playwright = await Microsoft.Playwright.Playwright.CreateAsync().ConfigureAwait(false);
-        var browser = await playwright.Chromium.LaunchAsync(new BrowserTypeLaunchOptions
+        IBrowser? browser = null;
+        try
         {
-            Headless = true
-        }).ConfigureAwait(false);
-        var context = await browser.NewContextAsync(BuildContextOptions(request, harFile)).ConfigureAwait(false);
-        var page = await context.NewPageAsync().ConfigureAwait(false);
-        _session = new BrowserSession(playwright, browser, context, page, harFile);
-        return _session;
+            browser = await playwright.Chromium.LaunchAsync(new BrowserTypeLaunchOptions
+            {
+                Headless = true
+            }).ConfigureAwait(false);
+            var context = await browser.NewContextAsync(BuildContextOptions(request, harFile)).ConfigureAwait(false);
+            var page = await context.NewPageAsync().ConfigureAwait(false);
+            _session = new BrowserSession(playwright, browser, context, page, harFile);
+            return _session;
+        }
+        catch
+        {
+            // No session holds what was started, so the browser and the driver are released here.
+            try
+            {
+                if (browser is not null)
+                {
+                    await browser.DisposeAsync().ConfigureAwait(false);
+                }
+            }
+            finally
+            {
+                playwright.Dispose();
+            }
+
+            throw;
+        }
     }
 
     private async Task DisposeSessionAsync()
@@ -234,8 +254,12 @@ public sealed class PlaywrightPageCrawler : ISpiderPageCrawler, ISiteCrawlSessio
             return;
         }
 
-        await _session.DisposeAsync().ConfigureAwait(false);
+        // Cleared first, so a close that throws, as after a browser crash, still leaves the next
+        // crawl to start a fresh session; that session's context gets the provider's cookies again.
+        var session = _session;
         _session = null;
+        _appliedBrowserCookieKeys.Clear();
+        await session.DisposeAsync().ConfigureAwait(false);
     }
 
     private static BrowserNewContextOptions BuildContextOptions(PageCrawlRequest request, FileInfo? harFile)
@@ -274,8 +298,8 @@ public sealed class PlaywrightPageCrawler : ISpiderPageCrawler, ISiteCrawlSessio
         }
 
         // The key is the scheme, host and path without query, so provider cookies are fetched once
-        // per page path for the life of the crawler. The set is not cleared when the session is
-        // disposed.
+        // per page path for the life of the session's context. The set is cleared when the session
+        // is disposed.
         var cacheKey = BrowserCookieCacheKey(request.Url);
         if (!_appliedBrowserCookieKeys.Add(cacheKey))
         {
@@ -484,8 +508,17 @@ async () => {
         // when the deadline passes. A failing probe, for example during navigation, ends the wait
         // early.
         var deadline = DateTimeOffset.UtcNow.AddMilliseconds(timeoutMilliseconds);
-        // An exception from this first probe is not caught and propagates to the caller.
-        var previousSignature = await CaptureDomContentSignatureAsync(page).ConfigureAwait(false);
+        // A failing first probe, as when a challenge page replaces its document, also ends the wait.
+        string previousSignature;
+        try
+        {
+            previousSignature = await CaptureDomContentSignatureAsync(page).ConfigureAwait(false);
+        }
+        catch (PlaywrightException)
+        {
+            return;
+        }
+
         var stableSamples = 0;
         while (DateTimeOffset.UtcNow < deadline)
         {
@@ -1150,8 +1183,14 @@ async () => {
             }
             finally
             {
-                await WithTimeoutAsync(_browser.CloseAsync(), BrowserSessionDisposeTimeout).ConfigureAwait(false);
-                _playwright.Dispose();
+                try
+                {
+                    await WithTimeoutAsync(_browser.CloseAsync(), BrowserSessionDisposeTimeout).ConfigureAwait(false);
+                }
+                finally
+                {
+                    _playwright.Dispose();
+                }
             }
         }
     }
