@@ -47,7 +47,7 @@ public sealed class CloneProgressMapper
                 CloneStage.RewriteHtml => (0.8, 0.98),
                 CloneStage.WriteArtifacts => (0.98, 0.995),
                 CloneStage.Complete => (1d, 1d),
-                _ => (0.35, 0.35)
+                _ => (0d, 0d)
             }
             : stage switch
             {
