@@ -1,5 +1,3 @@
-using System.Text;
-
 namespace SoldaLix.Tools.WebsiteCloner.Mirroring;
 
 /// <summary>
