@@ -60,10 +60,9 @@ public sealed class SiteSpider : ISiteSpider
 		Directory.CreateDirectory(Path.Combine(request.Project.CloneOutRoot.FullName, "http-bodies"));
 
 		var capturedPages = new List<CrawledPage>();
-		CrawledPage? authorized;
 		try
 		{
-			authorized = await VerifyAuthorizationAsync(request, cancellationToken).ConfigureAwait(false);
+			var authorized = await VerifyAuthorizationAsync(request, cancellationToken).ConfigureAwait(false);
 			if (authorized is not null)
 			{
 				capturedPages.Add(authorized);
@@ -104,9 +103,8 @@ public sealed class SiteSpider : ISiteSpider
 							? SpiderCrawlPurpose.Checkpoint
 							: SpiderCrawlPurpose.Page),
 					cancellationToken).ConfigureAwait(false);
-				var crawlPage = crawled;
-				Log($"spider page done: {crawlPage.StatusCode} {crawlPage.Url.AbsoluteUri} " +
-					$"links={crawlPage.Links.Count} assets={crawlPage.Assets.Count} traffic={crawlPage.HttpExchanges?.Count ?? 0}");
+				Log($"spider page done: {crawled.StatusCode} {crawled.Url.AbsoluteUri} " +
+					$"links={crawled.Links.Count} assets={crawled.Assets.Count} traffic={crawled.HttpExchanges?.Count ?? 0}");
 				// Only the very first rendered page can be remapped. If the browser ended up
 				// somewhere else, for example after a redirect, the page is still recorded under
 				// the requested start URL (fragment ignored), so the start URL always gets a
@@ -114,8 +112,8 @@ public sealed class SiteSpider : ISiteSpider
 				var pageMappedFromRequestedStartUrl = renderedPages.Count == 0
 					&& SameUrlWithoutFragment(entry.Url, request.StartUrl);
 				var materialized = pageMappedFromRequestedStartUrl
-					? crawlPage with { Url = request.StartUrl }
-					: crawlPage;
+					? crawled with { Url = request.StartUrl }
+					: crawled;
 				// The scope check runs on the mapped URL. A start page that redirected elsewhere
 				// still passes because it was mapped back to the start URL, while later pages that
 				// resolve outside scope are dropped before anything is written.
@@ -125,9 +123,9 @@ public sealed class SiteSpider : ISiteSpider
 					continue;
 				}
 
-				if (!SameUrlWithoutFragment(materialized.Url, crawlPage.Url))
+				if (!SameUrlWithoutFragment(materialized.Url, crawled.Url))
 				{
-					Log($"spider page mapped: {crawlPage.Url.AbsoluteUri} -> {materialized.Url.AbsoluteUri}");
+					Log($"spider page mapped: {crawled.Url.AbsoluteUri} -> {materialized.Url.AbsoluteUri}");
 				}
 
 				// Only the first HAR file reported is kept for the manifest.
@@ -198,10 +196,9 @@ public sealed class SiteSpider : ISiteSpider
 			if (checkpointUrl is not null && !checkpointCompleted)
 			{
 				Log($"spider checkpoint start: {checkpointUrl.AbsoluteUri}");
-				var checkpointCrawled = await _pageCrawler.CrawlAsync(
+				var checkpointPage = await _pageCrawler.CrawlAsync(
 					CreatePageCrawlRequest(request, checkpointUrl, null, false, SpiderCrawlPurpose.Checkpoint),
 					cancellationToken).ConfigureAwait(false);
-				var checkpointPage = checkpointCrawled;
 				capturedPages.Add(checkpointPage);
 				await WriteCheckpointMarkerAsync(
 					request.Project.CloneOutRoot,
@@ -414,12 +411,12 @@ public sealed class SiteSpider : ISiteSpider
 		SpiderRequest request,
 		Uri url,
 		Uri? referrer,
-		bool CaptureHar,
+		bool captureHar,
 		SpiderCrawlPurpose purpose)
 	{
 		return new PageCrawlRequest(
 			url,
-			CaptureHar,
+			captureHar,
 			request.Options,
 			request.Options.CookiesPath,
 			request.Options.AuthorizedUrl,
@@ -463,7 +460,7 @@ public sealed class SiteSpider : ISiteSpider
 		var routes = BuildRouteEvidence(exchanges);
 		var browserState = MergeBrowserState(
 			capturedAt,
-			pages.Select(page => page.BrowserState).Where(state => state is not null).Cast<Core.Models.BrowserStateInventory>());
+			pages.Select(page => page.BrowserState).Where(state => state is not null));
 		await Core.Serialization.ManifestJson.WriteTrafficCaptureManifestAsync(traffic, cancellationToken).ConfigureAwait(false);
 		await WriteJsonAsync(new FileInfo(Path.Combine(cloneOutRoot.FullName, "route-evidence.v1.json")), routes, cancellationToken).ConfigureAwait(false);
 		await WriteJsonAsync(new FileInfo(Path.Combine(cloneOutRoot.FullName, "browser-state-inventory.v1.json")), browserState, cancellationToken).ConfigureAwait(false);
