@@ -58,7 +58,7 @@ public static class ExplorationPlanningPolicy
         // Duplicates by StableKey keep the lowest Priority; the final sort by Priority then
         // ordinal key gives the same order for the same input, whatever order the elements arrive
         // in.
-        var mutationRecords = elements
+        var candidates = elements
             .Where(IsInteractable)
             .Select(element => TryCreateCandidate(pageUrl, options.MutationPolicy, element))
             .Where(candidate => candidate is not null)
@@ -71,7 +71,7 @@ public static class ExplorationPlanningPolicy
 
         // Only executable candidates are selected, so under a policy that blocks mutations a
         // likely-mutating form is listed in mutations but never explored.
-        var selected = mutationRecords
+        var selected = candidates
             .Where(candidate => IsSelectedForDepth(candidate, options.ExplorationDepth))
             .Where(candidate => candidate.Mutation.CanExecute)
             .ToArray();
@@ -81,7 +81,7 @@ public static class ExplorationPlanningPolicy
 
         // Every mutating candidate is reported, selected or not; IsSelected tells the caller which
         // of them will actually run.
-        var mutations = mutationRecords
+        var mutations = candidates
             .Where(candidate => candidate.Mutation.IsMutation)
             .Select(candidate => new ExplorationMutationRecord(
                 candidate.StableKey,
