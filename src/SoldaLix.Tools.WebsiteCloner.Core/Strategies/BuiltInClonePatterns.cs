@@ -6,7 +6,7 @@ public static class BuiltInClonePatterns
 {
     /// <summary>
     /// Site strategies that also act as clone patterns come first, then the generic fallbacks; the
-    /// registry re-sorts by priority, so list order only affects nothing beyond that.
+    /// registry re-sorts by priority and Id, so list order decides nothing.
     /// </summary>
     public static IReadOnlyList<IClonePattern> All { get; } =
         BuiltInSiteStrategies.All
