@@ -87,7 +87,7 @@ public sealed class MirrorReplayBootstrapPolicy
 
         // Falls back to the body, then the root element; with no root at all the page is
         // serialized unchanged.
-        var parent = head ?? document.Body ?? (INode?)document.DocumentElement;
+        var parent = head ?? document.Body ?? document.DocumentElement;
         // Inserting as the first child lets the hooks wrap fetch and XMLHttpRequest before later
         // scripts in the page run.
         parent?.InsertBefore(script, parent.FirstChild);
