@@ -2,6 +2,7 @@ using AngleSharp;
 using AngleSharp.Dom;
 using AngleSharp.Html.Dom;
 using AngleSharp.Html.Parser;
+using System.Text;
 
 namespace SoldaLix.Tools.WebsiteCloner.Exporting;
 
@@ -67,7 +68,7 @@ public static class HugoContentExtractor
         // This mutates the parsed document. It runs before the walk so script and style text never
         // reaches the Markdown.
         RemoveNonContentNodes(content);
-        var builder = new System.Text.StringBuilder();
+        var builder = new StringBuilder();
         foreach (var child in content.ChildNodes)
         {
             AppendNode(child, builder, assetMap);
@@ -88,7 +89,7 @@ public static class HugoContentExtractor
         }
     }
 
-    private static void AppendNode(INode node, System.Text.StringBuilder builder, IReadOnlyDictionary<string, string> assetMap)
+    private static void AppendNode(INode node, StringBuilder builder, IReadOnlyDictionary<string, string> assetMap)
     {
         if (node is IText text)
         {
@@ -151,7 +152,7 @@ public static class HugoContentExtractor
         }
     }
 
-    private static void AppendHeading(IElement element, System.Text.StringBuilder builder)
+    private static void AppendHeading(IElement element, StringBuilder builder)
     {
         // This relies on the tag being h1 to h6, which only the heading cases in AppendNode
         // guarantee. "h3" gives level 3 and the prefix "###".
@@ -168,7 +169,7 @@ public static class HugoContentExtractor
         builder.AppendLine();
     }
 
-    private static void AppendBlockChildren(IElement element, System.Text.StringBuilder builder, IReadOnlyDictionary<string, string> assetMap)
+    private static void AppendBlockChildren(IElement element, StringBuilder builder, IReadOnlyDictionary<string, string> assetMap)
     {
         // The length is compared before and after so that empty paragraphs and containers add no
         // blank lines.
@@ -181,7 +182,7 @@ public static class HugoContentExtractor
         }
     }
 
-    private static void AppendChildren(IElement element, System.Text.StringBuilder builder, IReadOnlyDictionary<string, string> assetMap)
+    private static void AppendChildren(IElement element, StringBuilder builder, IReadOnlyDictionary<string, string> assetMap)
     {
         foreach (var child in element.ChildNodes)
         {
@@ -189,7 +190,7 @@ public static class HugoContentExtractor
         }
     }
 
-    private static void AppendList(IElement element, System.Text.StringBuilder builder, IReadOnlyDictionary<string, string> assetMap)
+    private static void AppendList(IElement element, StringBuilder builder, IReadOnlyDictionary<string, string> assetMap)
     {
         EnsureBlankLine(builder);
         // Only direct li children become items. Nested lists are reached through the item's own
@@ -202,7 +203,7 @@ public static class HugoContentExtractor
         builder.AppendLine();
     }
 
-    private static void AppendListItem(IElement element, System.Text.StringBuilder builder, IReadOnlyDictionary<string, string> assetMap)
+    private static void AppendListItem(IElement element, StringBuilder builder, IReadOnlyDictionary<string, string> assetMap)
     {
         // The marker is written before the children, so an item with no text still produces a bare
         // "- " line.
@@ -215,7 +216,7 @@ public static class HugoContentExtractor
         builder.AppendLine();
     }
 
-    private static void AppendImage(IElement element, System.Text.StringBuilder builder, IReadOnlyDictionary<string, string> assetMap)
+    private static void AppendImage(IElement element, StringBuilder builder, IReadOnlyDictionary<string, string> assetMap)
     {
         var src = element.GetAttribute("src");
         if (string.IsNullOrWhiteSpace(src))
@@ -228,7 +229,7 @@ public static class HugoContentExtractor
         AppendInlineText(builder, $"![{EscapeMarkdownText(alt)}]({EscapeMarkdownDestination(ResolveAssetPath(src, assetMap))})");
     }
 
-    private static void AppendLink(IElement element, System.Text.StringBuilder builder, IReadOnlyDictionary<string, string> assetMap)
+    private static void AppendLink(IElement element, StringBuilder builder, IReadOnlyDictionary<string, string> assetMap)
     {
         var href = element.GetAttribute("href");
         var text = CollapseWhitespace(element.TextContent);
@@ -244,11 +245,11 @@ public static class HugoContentExtractor
         AppendInlineText(builder, string.IsNullOrWhiteSpace(text) ? normalized : $"[{EscapeMarkdownText(text)}]({EscapeMarkdownDestination(normalized)})");
     }
 
-    private static void AppendBlockQuote(IElement element, System.Text.StringBuilder builder, IReadOnlyDictionary<string, string> assetMap)
+    private static void AppendBlockQuote(IElement element, StringBuilder builder, IReadOnlyDictionary<string, string> assetMap)
     {
         // The quote is rendered into its own buffer first so that every resulting line can get the
         // "> " prefix. An empty quote adds nothing.
-        var nested = new System.Text.StringBuilder();
+        var nested = new StringBuilder();
         AppendChildren(element, nested, assetMap);
         var text = NormalizeMarkdown(nested.ToString());
         if (string.IsNullOrWhiteSpace(text))
@@ -267,7 +268,7 @@ public static class HugoContentExtractor
         builder.AppendLine();
     }
 
-    private static void AppendInlineText(System.Text.StringBuilder builder, string value)
+    private static void AppendInlineText(StringBuilder builder, string value)
     {
         // A space goes between adjacent inline pieces only where the source has whitespace between
         // them, unless one is already there or the previous character opens a bracket or quote. So
@@ -350,7 +351,7 @@ public static class HugoContentExtractor
             .Select(static line => CollapseHorizontalWhitespace(line).TrimEnd())
             .ToArray();
 
-        var builder = new System.Text.StringBuilder();
+        var builder = new StringBuilder();
         var blankRun = 0;
         foreach (var line in lines)
         {
@@ -377,7 +378,7 @@ public static class HugoContentExtractor
 
     private static string CollapseHorizontalWhitespace(string value)
     {
-        var builder = new System.Text.StringBuilder(value.Length);
+        var builder = new StringBuilder(value.Length);
         var lastSpace = false;
         foreach (var ch in value)
         {
@@ -424,7 +425,7 @@ public static class HugoContentExtractor
     /// Leaves the buffer ending in two newlines, meaning one blank line, unless it is empty. That
     /// avoids a leading blank line at the start of the output.
     /// </summary>
-    private static void EnsureBlankLine(System.Text.StringBuilder builder)
+    private static void EnsureBlankLine(StringBuilder builder)
     {
         if (builder.Length == 0)
         {
