@@ -54,7 +54,7 @@ public sealed class HugoExporter : IHugoExporter
         _fileSystem.CreateDirectory(layoutsRoot);
 
         var referencePublicRoot = _referencePublicRootLocator.FindReferencePublicRoot(request.Project.Name);
-        var manifestSourceRoot = request.MirrorRoot.FullName;
+        var manifestSourceRoot = mirrorRoot;
         if (referencePublicRoot is not null)
         {
             Log("hugo export static source: " + referencePublicRoot);
@@ -66,8 +66,8 @@ public sealed class HugoExporter : IHugoExporter
         }
         else
         {
-            Log("hugo export static source: " + request.MirrorRoot.FullName);
-            await CopyStaticPublicTreeAsync(request.MirrorRoot.FullName, staticRoot, request.Options.BaseUrl, cancellationToken).ConfigureAwait(false);
+            Log("hugo export static source: " + mirrorRoot);
+            await CopyStaticPublicTreeAsync(mirrorRoot, staticRoot, request.Options.BaseUrl, cancellationToken).ConfigureAwait(false);
         }
 
         await WriteSiteFilesAsync(destinationRoot, request.Options, cancellationToken).ConfigureAwait(false);
