@@ -11,7 +11,7 @@ namespace SoldaLix.Tools.WebsiteCloner.App;
 internal sealed class CrawlChangeHtmlReportWriter
 {
     private const string ReportFileName = "changed-report.html";
-    private readonly Func<DateTimeOffset> nowFactory;
+    private readonly Func<DateTimeOffset> _nowFactory;
 
     /// <summary>
     /// Initializes a new instance of the <see cref="CrawlChangeHtmlReportWriter"/> class.
@@ -20,7 +20,7 @@ internal sealed class CrawlChangeHtmlReportWriter
     public CrawlChangeHtmlReportWriter(Func<DateTimeOffset>? nowFactory = null)
     {
         // Tests can supply a fixed clock; without one the current local time is used.
-        this.nowFactory = nowFactory ?? (() => DateTimeOffset.Now);
+        _nowFactory = nowFactory ?? (() => DateTimeOffset.Now);
     }
 
     /// <summary>
@@ -41,7 +41,7 @@ internal sealed class CrawlChangeHtmlReportWriter
 
         // The report time is converted to local time, so the dated folder and the "created local"
         // row follow the machine's local calendar day, not UTC.
-        var createdLocal = nowFactory().ToLocalTime();
+        var createdLocal = _nowFactory().ToLocalTime();
         var directory = new DirectoryInfo(
             Path.Combine(project.ProjectRoot.FullName, "changes", createdLocal.ToString("yyyyMMdd", CultureInfo.InvariantCulture)));
         // Create does nothing if the folder already exists. A second report on the same local day

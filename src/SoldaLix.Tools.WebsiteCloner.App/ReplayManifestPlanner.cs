@@ -7,11 +7,11 @@ namespace SoldaLix.Tools.WebsiteCloner.App;
 public sealed partial class ReplayManifestPlanner : IReplayManifestPlanner
 {
     private const string ReplayManifestFileName = "replay-manifest.v1.json";
-    private readonly IWebsiteCloneClock clock;
+    private readonly IWebsiteCloneClock _clock;
 
     public ReplayManifestPlanner(IWebsiteCloneClock? clock = null)
     {
-        this.clock = clock ?? new SystemWebsiteCloneClock();
+        _clock = clock ?? new SystemWebsiteCloneClock();
     }
 
     /// <summary>
@@ -24,7 +24,7 @@ public sealed partial class ReplayManifestPlanner : IReplayManifestPlanner
 
         var crawlManifest = await ManifestJson.ReadCrawlManifestAsync(request.CrawlManifestFile, cancellationToken).ConfigureAwait(false);
         var trafficManifest = await ManifestJson.ReadTrafficCaptureManifestAsync(request.TrafficCaptureManifestFile, cancellationToken).ConfigureAwait(false);
-        var generatedAt = clock.Now.ToUniversalTime();
+        var generatedAt = _clock.Now.ToUniversalTime();
         var diagnostics = new List<CloneDiagnostic>();
         // Routes are built before the manifest-wide checks because the empty-route and
         // unrouted-page diagnostics inspect them.

@@ -4,20 +4,20 @@ namespace SoldaLix.Tools.WebsiteCloner.App;
 
 public sealed class ReplayRouteMatcher
 {
-    private readonly ReplayManifest replayManifest;
-    private readonly TrafficCaptureManifest trafficManifest;
-    private readonly IReadOnlyDictionary<string, CapturedHttpExchange> exchangesById;
+    private readonly ReplayManifest _replayManifest;
+    private readonly TrafficCaptureManifest _trafficManifest;
+    private readonly IReadOnlyDictionary<string, CapturedHttpExchange> _exchangesById;
 
     public ReplayRouteMatcher(ReplayManifest replayManifest, TrafficCaptureManifest trafficManifest)
     {
         ArgumentNullException.ThrowIfNull(replayManifest);
         ArgumentNullException.ThrowIfNull(trafficManifest);
 
-        this.replayManifest = replayManifest;
-        this.trafficManifest = trafficManifest;
+        _replayManifest = replayManifest;
+        _trafficManifest = trafficManifest;
         // ToDictionary throws if two captured exchanges share an Id, so ids must be unique within
         // the traffic manifest.
-        exchangesById = trafficManifest.Exchanges.ToDictionary(exchange => exchange.Id, StringComparer.Ordinal);
+        _exchangesById = trafficManifest.Exchanges.ToDictionary(exchange => exchange.Id, StringComparer.Ordinal);
     }
 
     public ReplayRouteMatch? Match(ReplayRouteMatchRequest request)
@@ -27,13 +27,13 @@ public sealed class ReplayRouteMatcher
         var normalizedMethod = NormalizeMethod(request.Method);
         // Higher Specificity is tried first. OrderByDescending is stable, so routes of equal kind
         // keep their manifest order and the earlier one wins.
-        foreach (var route in replayManifest.Routes.OrderByDescending(Specificity))
+        foreach (var route in _replayManifest.Routes.OrderByDescending(Specificity))
         {
             // A route is skipped when its method differs, when its exchange id is absent from the
             // traffic manifest, or when the exchange's own URL no longer satisfies the route's
             // pattern.
             if (!string.Equals(route.Method, normalizedMethod, StringComparison.OrdinalIgnoreCase) ||
-                !exchangesById.TryGetValue(route.ExchangeId, out var exchange) ||
+                !_exchangesById.TryGetValue(route.ExchangeId, out var exchange) ||
                 !RouteExchangeMatchesRule(route, exchange))
             {
                 continue;
@@ -47,7 +47,7 @@ public sealed class ReplayRouteMatcher
 
         // This is the fallback once no route rule matched. Exchanges are scanned in capture order
         // and the first hit wins. Exchanges without a recorded response are never served.
-        foreach (var exchange in trafficManifest.Exchanges)
+        foreach (var exchange in _trafficManifest.Exchanges)
         {
             if (exchange.Response is null ||
                 !string.Equals(exchange.Request.Method, normalizedMethod, StringComparison.OrdinalIgnoreCase) ||
@@ -185,9 +185,10 @@ public sealed class ReplayRouteMatcher
         // both names reduce to the same non-empty name. For example, app.3f9a1c2b.js and
         // app.77aa00ff.js both become app.js and match. Two identical unhashed names do not match
         // here.
-        return !string.Equals(capturedFileName, capturedNoHash, StringComparison.OrdinalIgnoreCase) ||
-               !string.Equals(requestFileName, requestNoHash, StringComparison.OrdinalIgnoreCase) ? capturedNoHash.Length > 0 &&
-                string.Equals(capturedNoHash, requestNoHash, StringComparison.OrdinalIgnoreCase) : false;
+        return (!string.Equals(capturedFileName, capturedNoHash, StringComparison.OrdinalIgnoreCase) ||
+                !string.Equals(requestFileName, requestNoHash, StringComparison.OrdinalIgnoreCase)) &&
+               capturedNoHash.Length > 0 &&
+               string.Equals(capturedNoHash, requestNoHash, StringComparison.OrdinalIgnoreCase);
     }
 
     private static bool IsAssetLike(CapturedHttpResponse? response)
