@@ -273,10 +273,10 @@ internal static class CrawlComparer
             .GroupBy(asset => asset.UrlKey, StringComparer.Ordinal)
             .Select(group =>
             {
-                var first = group
+                var firstAsset = group
                     .OrderBy(asset => asset.Url.AbsoluteUri, StringComparer.Ordinal)
                     .First();
-                return first with
+                return firstAsset with
                 {
                     ContentTypes = group
                         .SelectMany(asset => asset.ContentTypes)

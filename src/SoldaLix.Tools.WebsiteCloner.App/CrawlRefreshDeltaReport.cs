@@ -11,7 +11,7 @@ namespace SoldaLix.Tools.WebsiteCloner.App;
 /// <param name="RenderedHtmlSha256">The SHA-256 of the rendered HTML snapshot, when present.</param>
 /// <param name="Assets">The tracked assets attached to the page.</param>
 internal sealed record CrawlPageSnapshot(
-    System.Uri Url,
+    Uri Url,
     string UrlKey,
     int StatusCode,
     string? RenderedPath,
@@ -26,7 +26,7 @@ internal sealed record CrawlPageSnapshot(
 /// <param name="UrlKey">The normalized crawl identity key for the asset.</param>
 /// <param name="ContentTypes">The observed asset content types.</param>
 internal sealed record CrawlAssetSnapshot(
-    System.Uri Url,
+    Uri Url,
     string UrlKey,
     IReadOnlyList<string> ContentTypes);
 

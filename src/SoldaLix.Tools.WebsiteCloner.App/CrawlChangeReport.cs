@@ -64,7 +64,7 @@ internal sealed record CrawlChangeReport(
             .ToArray();
         // This counts distinct pages with at least one asset delta, and the value fills the asset
         // slot of the summary.
-        var htmlChangedPageCount = comparison.AssetDeltas
+        var assetChangedPageCount = comparison.AssetDeltas
             .Select(delta => delta.PageUrlKey)
             .Distinct(StringComparer.Ordinal)
             .Count();
@@ -76,7 +76,7 @@ internal sealed record CrawlChangeReport(
             changedPages.Length,
             comparison.HtmlChangedPages.Count,
             comparison.StatusChangedPages.Count,
-            htmlChangedPageCount,
+            assetChangedPageCount,
             comparison.HasMaterialChanges);
 
         return new CrawlChangeReport(
