@@ -8,7 +8,7 @@ namespace SoldaLix.Tools.WebsiteCloner.Maui;
 /// </summary>
 public sealed class CloneProgressMapper
 {
-    private double lastValue;
+    private double _lastValue;
 
     public double Map(CloneMode mode, CloneProgress progress)
     {
@@ -29,8 +29,8 @@ public sealed class CloneProgressMapper
 
         // A later report that maps lower, such as a stage falling back to its default range, never
         // moves the bar backwards.
-        lastValue = Math.Max(lastValue, Math.Clamp(value, 0d, 1d));
-        return lastValue;
+        _lastValue = Math.Max(_lastValue, Math.Clamp(value, 0d, 1d));
+        return _lastValue;
     }
 
     /// <summary>

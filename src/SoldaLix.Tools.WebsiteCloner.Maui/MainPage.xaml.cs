@@ -7,22 +7,22 @@ namespace SoldaLix.Tools.WebsiteCloner.Maui;
 
 public partial class MainPage : ContentPage
 {
-    private readonly CancellationTokenSource lifetimeCancellation = new();
-    private readonly DestinationFolderSettings destinationFolderSettings = new();
-    private readonly SourceUrlSettings sourceUrlSettings = new();
-    private bool started;
+    private readonly CancellationTokenSource _lifetimeCancellation = new();
+    private readonly DestinationFolderSettings _destinationFolderSettings = new();
+    private readonly SourceUrlSettings _sourceUrlSettings = new();
+    private bool _started;
 
     public MainPage()
     {
         InitializeComponent();
         // Sets the same defaults as the markup, website mode checked and page mode cleared.
         SetDefaultCloneMode();
-        DestinationFolderEntry.Text = destinationFolderSettings.Load();
-        UrlEntry.Text = sourceUrlSettings.Load();
+        DestinationFolderEntry.Text = _destinationFolderSettings.Load();
+        UrlEntry.Text = _sourceUrlSettings.Load();
         Loaded += OnLoaded;
         // Unloading cancels every pending update check and clone run, since they all share this
         // token.
-        Unloaded += (_, _) => lifetimeCancellation.Cancel();
+        Unloaded += (_, _) => _lifetimeCancellation.Cancel();
     }
 
     /// <summary>
@@ -30,7 +30,7 @@ public partial class MainPage : ContentPage
     /// the page unloads.
     /// </summary>
     private async void OnLoaded(object? sender, EventArgs e) =>
-        _ = await UpdateChecks.CheckForUpdatesAsync(this, updateDownload: null, lifetimeCancellation.Token);
+        _ = await UpdateChecks.CheckForUpdatesAsync(this, updateDownload: null, _lifetimeCancellation.Token);
 
     private async void OnBrowseFolderClicked(object? sender, EventArgs e)
     {
@@ -43,10 +43,10 @@ public partial class MainPage : ContentPage
             if (string.IsNullOrWhiteSpace(selectedPath))
                 return;
 
-            destinationFolderSettings.Save(selectedPath);
+            _destinationFolderSettings.Save(selectedPath);
             // The entry is refilled from what was stored instead of the raw picker path, so it
             // shows the same form that later runs read back.
-            DestinationFolderEntry.Text = destinationFolderSettings.Load();
+            DestinationFolderEntry.Text = _destinationFolderSettings.Load();
             StatusLabel.Text = "Destination folder selected.";
         }
         catch (Exception exception) when (exception is not OperationCanceledException)
@@ -140,7 +140,7 @@ public partial class MainPage : ContentPage
         try
         {
             UpdateCheckResult result = await ManualUpdateService
-                .CheckAsync(lifetimeCancellation.Token)
+                .CheckAsync(_lifetimeCancellation.Token)
                 .ConfigureAwait(true);
 
             if (!result.IsUpdateAvailable)
@@ -163,7 +163,7 @@ public partial class MainPage : ContentPage
                 StatusLabel.Text = "Opening the update installer…";
             }
         }
-        catch (OperationCanceledException) when (lifetimeCancellation.IsCancellationRequested)
+        catch (OperationCanceledException) when (_lifetimeCancellation.IsCancellationRequested)
         {
             // Window is closing.
         }
@@ -202,13 +202,13 @@ public partial class MainPage : ContentPage
     {
         // The button stays off while a run is active even if the URL is valid; outside a run it
         // tracks URL validity on every keystroke.
-        CloneButton.IsEnabled = !started
+        CloneButton.IsEnabled = !_started
             && HttpUrlParser.TryParse(UrlEntry.Text, out _);
     }
 
     private async Task StartCloneAsync()
     {
-        if (started)
+        if (_started)
             return;
 
         if (!DestinationFolderSettings.TryNormalize(
@@ -229,7 +229,7 @@ public partial class MainPage : ContentPage
 
         // Set before any await so a second Clone click or Enter press during the run returns early
         // at the guard above.
-        started = true;
+        _started = true;
         SetInputEnabled(false);
 
         // Any state other than the website radio being checked clones a single page.
@@ -249,8 +249,8 @@ public partial class MainPage : ContentPage
 
         // Both settings are saved before the run starts, so the last folder and address are
         // remembered even if the clone fails or the window closes mid-run.
-        destinationFolderSettings.Save(destinationFolderPath);
-        sourceUrlSettings.Save(url);
+        _destinationFolderSettings.Save(destinationFolderPath);
+        _sourceUrlSettings.Save(url);
 
         var destinationFolder = new DirectoryInfo(destinationFolderPath);
 
@@ -261,22 +261,22 @@ public partial class MainPage : ContentPage
                 mode,
                 destinationFolder,
                 progress,
-                lifetimeCancellation.Token).ConfigureAwait(true);
+                _lifetimeCancellation.Token).ConfigureAwait(true);
 
             // The mapper may not reach exactly 1 on the last report, so completion is forced to a
             // full bar here.
             CloneProgressBar.Progress = 1;
             StatusLabel.Text = "Complete";
-            started = false;
+            _started = false;
             SetInputEnabled(true);
         }
-        catch (OperationCanceledException) when (lifetimeCancellation.IsCancellationRequested)
+        catch (OperationCanceledException) when (_lifetimeCancellation.IsCancellationRequested)
         {
             // Window is closing.
         }
         catch (Exception exception)
         {
-            started = false;
+            _started = false;
             SetInputEnabled(true);
             StatusLabel.Text = exception.Message;
 
