@@ -379,7 +379,7 @@ public sealed class PlaywrightPageCrawler : ISpiderPageCrawler, ISiteCrawlSessio
         }
         // The file is read back to hash exactly the PNG bytes that were saved.
         var bytes = await File.ReadAllBytesAsync(screenshot.TargetFile.FullName).ConfigureAwait(false);
-        var hash = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(bytes)).ToLowerInvariant();
+        var hash = HashHex(bytes);
         return new[]
         {
             new PageScreenshot(
