@@ -6,7 +6,7 @@ namespace SoldaLix.Tools.WebsiteCloner.Mirroring;
 public sealed record MirrorReplayBootstrapOptions
 {
     /// <summary>
-    /// Gets whether bootstrap injection is enabled. Disabled by default in v1.
+    /// Gets whether bootstrap injection is enabled. Disabled by default.
     /// </summary>
     public bool Enabled { get; init; }
 
