@@ -57,7 +57,6 @@ internal sealed class CrawlChangeHtmlReportWriter
 
     private static string BuildHtml(SiteProject project, CrawlChangeReport report, DateTimeOffset createdLocal)
     {
-        var summary = report.Summary;
         var builder = new StringBuilder();
         builder.AppendLine("<!doctype html>");
         builder.AppendLine("<html lang=\"en\">");
@@ -72,7 +71,7 @@ internal sealed class CrawlChangeHtmlReportWriter
         builder.AppendLine("<h1>WebsiteCloner crawl change report</h1>");
         builder.AppendLine("<p class=\"sensitive\">Local sensitive artifact. Do not publish or copy into exported sites.</p>");
         AppendMetadata(builder, project, report, createdLocal);
-        AppendSummary(builder, summary);
+        AppendSummary(builder, report.Summary);
         AppendStageDecisions(builder, report.StageDecisions);
         AppendAddedPages(builder, report.AddedPages);
         AppendRemovedPages(builder, report.RemovedPages);
