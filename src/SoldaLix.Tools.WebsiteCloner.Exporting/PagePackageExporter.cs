@@ -77,7 +77,8 @@ public sealed class PagePackageExporter : IPagePackageExporter
     private static string PackageName(Uri url)
     {
         var segment = Path.GetFileNameWithoutExtension(Uri.UnescapeDataString(url.AbsolutePath.TrimEnd('/')));
-        var name = string.Concat(segment.Select(character => Path.GetInvalidFileNameChars().Contains(character) || character is '\\' or ':' ? '_' : character));
+        var invalid = Path.GetInvalidFileNameChars();
+        var name = string.Concat(segment.Select(character => invalid.Contains(character) || character is '\\' or ':' ? '_' : character));
         return string.IsNullOrWhiteSpace(name) ? SiteProject.SlugFromUrl(url) : name;
     }
 }
